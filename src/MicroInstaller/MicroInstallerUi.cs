@@ -276,6 +276,7 @@ namespace BrilaLix.renviNo.MicroInstaller
             th.Start();
             try {
                 this.Install();
+                this.LaunchGM();
             } catch (Exception ex) {
                 Logger.Error(ex.ToString());
                 ReportFailure();
@@ -317,6 +318,7 @@ namespace BrilaLix.renviNo.MicroInstaller
             string t3 = t1 + ".config";
             string t4 = t2 + ".config";
             File.Copy(t3, t4, true);
+            CreateUninstallEntry();
             if (Oem.Instance.IsDXSetupToBeExecuted)
             {
                 Utils.RunDxSetup(sExePath);
@@ -350,6 +352,10 @@ namespace BrilaLix.renviNo.MicroInstaller
             catch (UnauthorizedAccessException uaex)
             {
                 Logger.Error(string.Format ("An exception in GrantAllAccessPermission, access denied! {0}", key), uaex);
+            }
+            catch (PlatformNotSupportedException pnex)
+            {
+                Logger.Error(string.Format("An exception in GrantAllAccessPermission, not supported! {0}", key), pnex);
             }
         }
 
@@ -386,7 +392,7 @@ namespace BrilaLix.renviNo.MicroInstaller
 
         private int ExtractZipFiles()
         {
-            const string SEPERATOR = "\\";
+            string SEPERATOR = Path.DirectorySeparatorChar.ToString();
             string loc = Assembly.GetExecutingAssembly().Location;
 
             if (!File.Exists(Path.Combine(sExePath, "DataDir.zip")))
@@ -405,7 +411,7 @@ namespace BrilaLix.renviNo.MicroInstaller
                 string relativePath = SEPERATOR;
                 if (dirName.IndexOf(SEPERATOR) != -1)
                 {
-                    relativePath = dirName.Substring(dirName.IndexOf("\\")) + SEPERATOR;
+                    relativePath = dirName.Substring(dirName.IndexOf(SEPERATOR)) + SEPERATOR;
                 }
                 string justName = Path.GetFileName(ent.FilenameInZip);
                 string destPath = sInstallDir + relativePath + justName;
