@@ -57,12 +57,13 @@ namespace BrilaLix.renviNo.MicroInstaller.Tests
             Assert.Contains("USER_GUID", File.ReadAllText(Registry + "brilalix/values.xml"));
             Assert.Contains(InstallDir + "/uninstall.exe uninstall", File.ReadAllText(UninstallEntry + "/values.xml"));
             Assert.Contains("target=" + InstallDir + "/BrilaLix.exe", File.ReadAllText(Desktop + "/BrilaLix.lnk"));
+            // The game manager is started last and not waited for.
+            WaitFor(delegate { return File.ReadAllText(Temp + "/standins.log").Contains(InstallDir + "/BrilaLix.exe"); });
             string log = File.ReadAllText(Temp + "/standins.log");
             Assert.Contains("netsh.exe http add urlacl url=http://*:2881/", log);
             Assert.Contains("netsh.exe http add urlacl url=http://*:2890/", log);
             Assert.Contains("PinUnpinShortcut.exe -pin", log);
             Assert.Contains("DXSETUP.exe /silent", log);
-            Assert.Contains(InstallDir + "/BrilaLix.exe", log);
             Assert.Contains("mi-install/started", Events());
             Assert.Contains("mi-install/completed", Events());
         }
