@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Net;
 using System.Text;
 
@@ -9,8 +8,8 @@ namespace BrilaLix.renviNo.Common.HTTP
 {
     public static class Client
     {
-        // Posts the fields and, when filePath is set, the file (gzipped when asked) as
-        // multipart/form-data and returns the response body. Errors throw.
+        // Posts the fields and, when filePath is set, the file as multipart/form-data and returns
+        // the response body. Errors throw. The installer sends no extra headers and no gzip.
         public static string HTTPGaeFileUploader(string url, Dictionary<string, string> data,
             Dictionary<string, string> headers, string filePath, string contentType, bool gzip)
         {
@@ -18,13 +17,6 @@ namespace BrilaLix.renviNo.Common.HTTP
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
             req.Method = "POST";
             req.ContentType = "multipart/form-data; boundary=" + boundary;
-            if (headers != null)
-            {
-                foreach (KeyValuePair<string, string> header in headers)
-                {
-                    req.Headers[header.Key] = header.Value;
-                }
-            }
 
             MemoryStream body = new MemoryStream();
             StringBuilder part = new StringBuilder();
@@ -36,20 +28,10 @@ namespace BrilaLix.renviNo.Common.HTTP
             if (filePath != null)
             {
                 part.AppendFormat("--{0}\r\nContent-Disposition: form-data; name=\"file\"; filename=\"{1}\"\r\nContent-Type: {2}\r\n\r\n",
-                    boundary, Path.GetFileName(filePath) + (gzip ? ".gz" : ""), contentType);
+                    boundary, Path.GetFileName(filePath), contentType);
                 Write(body, part);
                 byte[] file = File.ReadAllBytes(filePath);
-                if (gzip)
-                {
-                    using (GZipStream zip = new GZipStream(body, CompressionMode.Compress, true))
-                    {
-                        zip.Write(file, 0, file.Length);
-                    }
-                }
-                else
-                {
-                    body.Write(file, 0, file.Length);
-                }
+                body.Write(file, 0, file.Length);
                 part.Append("\r\n");
             }
             part.AppendFormat("--{0}--\r\n", boundary);
