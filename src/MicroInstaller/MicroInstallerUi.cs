@@ -337,7 +337,7 @@ namespace BrilaLix.renviNo.MicroInstaller
                 {
                     RegistrySecurity regSecurity = new RegistrySecurity();
                     RegistryAccessRule rule = new RegistryAccessRule(everyoneName.ToString(),
-                                               RegistryRights.FullControl,
+                                               RegistryRights.ReadKey,
                                                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None,
                                                AccessControlType.Allow);
 
@@ -386,7 +386,7 @@ namespace BrilaLix.renviNo.MicroInstaller
 
            this.MergeGameManagerAndAppPlayerJson();
 
-           ModifyDirectoryPermissions(sInstallDir);
+           ModifyDirectoryPermissions(Path.Combine(sInstallDir, "UserData"));
            ModifyDirectoryPermissions(sSetupDir);
         }
 
