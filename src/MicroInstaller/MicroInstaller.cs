@@ -251,9 +251,8 @@ namespace BrilaLix.renviNo.MicroInstaller
 
             // Under install key remove brilalix game manager
             RegistryKey regKeySectandup = Registry.LocalMachine.CreateSubKey("Software");
-            // DeleteSubKeyTree throws if the key does not exist, and this call is not inside a
-            // try.
-            regKeySectandup.DeleteSubKeyTree("BrilaLixGameManager");
+            // A key that is already gone is no error.
+            regKeySectandup.DeleteSubKeyTree("BrilaLixGameManager", false);
             regKeySectandup.Close();
 
             String bgmKeyName = Strings.GameManagerName;
@@ -274,10 +273,10 @@ namespace BrilaLix.renviNo.MicroInstaller
 
         static void UnpinShortcutFromTaskBar()
         {
+            String tempCurrDir = Directory.GetCurrentDirectory();
             try
             {
                 Logger.Info("UnpinShortcutFromTaskBar");
-                String tempCurrDir = Directory.GetCurrentDirectory();
                 // A relative FileName is looked up in the current directory, so it is switched to
                 // sInstallDir for PinUnpinShortcut.exe to be found. This must run before
                 // sInstallDir is deleted.
@@ -291,12 +290,15 @@ namespace BrilaLix.renviNo.MicroInstaller
                 p.StartInfo.CreateNoWindow = true;
                 p.Start();
                 p.WaitForExit();
-                Directory.SetCurrentDirectory(tempCurrDir);
             }
             catch (Exception e)
             {
 
                 Logger.Error(e.ToString());
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(tempCurrDir);
             }
         }
         
