@@ -45,6 +45,7 @@ namespace BrilaLix.renviNo.MicroInstaller
             RegistryKey key = Registry.LocalMachine.OpenSubKey(Strings.GMBasePath);
             if (key != null) {
                 string gmInstallDir = (string)key.GetValue("InstallDir");
+                key.Close();
                 if (gmInstallDir != "") {
                     // A failed backup or old uninstall is only logged, and installation continues.
                     try {

@@ -403,22 +403,28 @@ namespace BrilaLix.renviNo.MicroInstaller
             Logger.Info("exe path ----------  " + sExePath);
             ZipStorer zipstorr = ZipStorer.Open(Path.Combine(sExePath, "DataDir.zip"), 
                 FileAccess.Read);
-            List<ZipStorer.ZipFileEntry> zipdir = zipstorr.ReadCentralDir();
-            foreach (ZipStorer.ZipFileEntry ent in zipdir)
+            try
             {
-                string fileNameInZip = ent.FilenameInZip;
-                string dirName = Path.GetDirectoryName(fileNameInZip);
-                string relativePath = SEPERATOR;
-                if (dirName.IndexOf(SEPERATOR) != -1)
+                List<ZipStorer.ZipFileEntry> zipdir = zipstorr.ReadCentralDir();
+                foreach (ZipStorer.ZipFileEntry ent in zipdir)
                 {
-                    relativePath = dirName.Substring(dirName.IndexOf(SEPERATOR)) + SEPERATOR;
-                }
-                string justName = Path.GetFileName(ent.FilenameInZip);
-                string destPath = sInstallDir + relativePath + justName;
+                    string fileNameInZip = ent.FilenameInZip;
+                    string dirName = Path.GetDirectoryName(fileNameInZip);
+                    string relativePath = SEPERATOR;
+                    if (dirName.IndexOf(SEPERATOR) != -1)
+                    {
+                        relativePath = dirName.Substring(dirName.IndexOf(SEPERATOR)) + SEPERATOR;
+                    }
+                    string justName = Path.GetFileName(ent.FilenameInZip);
+                    string destPath = sInstallDir + relativePath + justName;
 
-                zipstorr.ExtractFile(ent, destPath);
+                    zipstorr.ExtractFile(ent, destPath);
+                }
             }
-            zipstorr.Close();
+            finally
+            {
+                zipstorr.Close();
+            }
 
             return 0;
         }
@@ -772,6 +778,7 @@ namespace BrilaLix.renviNo.MicroInstaller
             p.StartInfo.UseShellExecute = false;
             p.StartInfo.CreateNoWindow = true;
             p.Start();
+            p.Close();
         }
 
         private void LaunchGM()
@@ -782,6 +789,7 @@ namespace BrilaLix.renviNo.MicroInstaller
             p.StartInfo.WorkingDirectory = sInstallDir;
 
             p.Start();
+            p.Close();
         }
 
         public static MicroInstallerUi.App[] GetJson(IJSonObject input)
