@@ -123,8 +123,8 @@ namespace BrilaLix.renviNo.MicroInstaller
             String oldHomeDir = Path.Combine(installDir, @"UserData\Home");
 
             String installedAppsFile = Path.Combine(oldHomeDir, "installedApps.json");
-            String privateDataFolder = Environment.GetEnvironmentVariable("TEMP");
-            String backupInstalledApps = Path.Combine(privateDataFolder, "BST_installedApps.json_backup");
+            String tempDir = Environment.GetEnvironmentVariable("TEMP");
+            String backupInstalledApps = Path.Combine(tempDir, "BST_installedApps.json_backup");
             // Waits at most 20 × 100 ms = 2 s for a stale backup from an earlier run to disappear.
             int count = 20;
             // wait till file is not deleted
@@ -140,11 +140,10 @@ namespace BrilaLix.renviNo.MicroInstaller
                 // Case-insensitive suffix match, so "Icon.PNG" is included. Example: icon.png
                 // becomes %TEMP%\BST_icon.png_backup.
                 if (file.EndsWith("png",true,null)) {
-                    string srcFile = file;
                     string destFileName = string.Format("BST_{0}_backup", Path.GetFileName(file));
-                    string destFile = Path.Combine(privateDataFolder, destFileName);
-                    Logger.Info("Copying {0} to {1}", srcFile, destFile);
-                    File.Copy(srcFile, destFile, true);
+                    string destFile = Path.Combine(tempDir, destFileName);
+                    Logger.Info("Copying {0} to {1}", file, destFile);
+                    File.Copy(file, destFile, true);
                 }
             }
             if (File.Exists(installedAppsFile)) {
@@ -162,12 +161,12 @@ namespace BrilaLix.renviNo.MicroInstaller
 
         private static void UninstallOldGM(String installDir) {
             Logger.Info("in UninstallOldGM");
-            string uninstJar = Path.Combine(installDir, "uninstall.exe");
+            string uninstallExe = Path.Combine(installDir, "uninstall.exe");
 
             Process proc = new Process();
             proc.StartInfo.UseShellExecute = false;
             proc.StartInfo.CreateNoWindow = true;
-            proc.StartInfo.FileName = uninstJar;
+            proc.StartInfo.FileName = uninstallExe;
             proc.StartInfo.Arguments = "-u";
             proc.Start();
             // Blocks until the old uninstaller finishes before the install window opens.
@@ -177,14 +176,14 @@ namespace BrilaLix.renviNo.MicroInstaller
         private static void PrepareUninstall()
         {
             Logger.Info("Preparing uninstall...");
-            String privateDataFolder = Environment.GetEnvironmentVariable("temp");
+            String tempDir = Environment.GetEnvironmentVariable("temp");
             String curExeFName = AppDomain.CurrentDomain.FriendlyName;
             String source = Path.Combine(MicroInstaller.sInstallDir, curExeFName);
-            String target = Path.Combine(privateDataFolder, curExeFName);
+            String target = Path.Combine(tempDir, curExeFName);
             String sourceShortcutHandlerdll = Path.Combine(sInstallDir, "HD-ShortcutHandler.dll");
-            String targetShortcutHandlerdll = Path.Combine(privateDataFolder, "HD-ShortcutHandler.dll");
+            String targetShortcutHandlerdll = Path.Combine(tempDir, "HD-ShortcutHandler.dll");
             String sourceLoggerDll = Path.Combine(sInstallDir, "HD-Logger-Native.dll");
-            String targetLoggerDll = Path.Combine(privateDataFolder, "HD-Logger-Native.dll");
+            String targetLoggerDll = Path.Combine(tempDir, "HD-Logger-Native.dll");
 
             // The executable, both native DLLs and the .config are copied from sInstallDir to TEMP
             // because PerformUninstall deletes sInstallDir recursively and the relaunched copy
@@ -251,19 +250,19 @@ namespace BrilaLix.renviNo.MicroInstaller
             }
 
             // Under install key remove brilalix game manager
-            RegistryKey regKeySectandup = Registry.LocalMachine.CreateSubKey("Software");
+            RegistryKey softwareKey = Registry.LocalMachine.CreateSubKey("Software");
             // A key that is already gone is no error.
-            regKeySectandup.DeleteSubKeyTree("BrilaLixGameManager", false);
-            regKeySectandup.Close();
+            softwareKey.DeleteSubKeyTree("BrilaLixGameManager", false);
+            softwareKey.Close();
 
             String bgmKeyName = Strings.GameManagerName;
             try
             {
                 // Deleting only the BGM uninstall entry from the uninstall key
-                RegistryKey regKeySectandup1 = Registry.LocalMachine.CreateSubKey(Strings.UninstallKey);
+                RegistryKey uninstallKey = Registry.LocalMachine.CreateSubKey(Strings.UninstallKey);
                 // A missing uninstall entry throws here and is silently ignored.
-                regKeySectandup1.DeleteSubKeyTree(bgmKeyName);
-                regKeySectandup1.Close();
+                uninstallKey.DeleteSubKeyTree(bgmKeyName);
+                uninstallKey.Close();
             }
             catch
             {
