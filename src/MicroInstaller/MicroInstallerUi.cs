@@ -245,9 +245,8 @@ namespace BrilaLix.renviNo.MicroInstaller
 
         private void MarkScalingRequired()
         {
-            int RequireScaling = 0;
             RegistryKey scaleKey = Registry.LocalMachine.CreateSubKey(Strings.GMConfigPath);
-            scaleKey.SetValue("UseScaling", RequireScaling);
+            scaleKey.SetValue("UseScaling", 0);
             scaleKey.Close();
         }
 
@@ -261,7 +260,7 @@ namespace BrilaLix.renviNo.MicroInstaller
                                         , "HD-RunApp"
                                         , "BrilaLix" });
 
-            ThreadStart threadBs = delegate()
+            ThreadStart threadStart = delegate()
             {
                 try
                 {
@@ -272,8 +271,8 @@ namespace BrilaLix.renviNo.MicroInstaller
                     Logger.Error(string.Format("Error Occured, Err: {0}", ex.ToString()));
                 }
             };
-            Thread th = new Thread(threadBs);
-            th.Start();
+            Thread updateInstallEventThread = new Thread(threadStart);
+            updateInstallEventThread.Start();
             try {
                 this.Install();
                 this.LaunchGM();
@@ -281,7 +280,7 @@ namespace BrilaLix.renviNo.MicroInstaller
                 Logger.Error(ex.ToString());
                 ReportFailure();
             }
-            th.Join();
+            updateInstallEventThread.Join();
         }
 
         private void Install()
@@ -298,26 +297,25 @@ namespace BrilaLix.renviNo.MicroInstaller
 
             Directory.SetCurrentDirectory(sInstallDir);
             string icon = Path.Combine(sInstallDir, "BrilaLix.ico");
-            string iconSln = Path.Combine(sInstallDir, "BrilaLix.exe");
-            int rc = CreateShortcut(iconSln, sShortcutPath, "", icon, "", 0);
+            int rc = CreateShortcut(sGameManagerPath, sShortcutPath, "", icon, "", 0);
             if (rc != 0)
             {
                 Logger.Error("Couldn't create Desktop shortcut. Ignoring");
             }
             PinShortcutToTaskBar();
             string linkPath = Path.Combine(sStartMenu, sShortcutName);
-            rc = CreateShortcut(iconSln, linkPath, "", icon, "", 0);
+            rc = CreateShortcut(sGameManagerPath, linkPath, "", icon, "", 0);
             if (rc != 0)
             {
                 Logger.Error("Couldn't create start menu shortcut. Ignoring");
             }
             // Create a simple internal-use-only uninstaller
-            string t1 = Assembly.GetEntryAssembly().Location;
-            string t2 = Path.Combine(sInstallDir, UNINSTALLER_NAME);
-            File.Copy(t1, t2, true);
-            string t3 = t1 + ".config";
-            string t4 = t2 + ".config";
-            File.Copy(t3, t4, true);
+            string installerPath = Assembly.GetEntryAssembly().Location;
+            string uninstallerPath = Path.Combine(sInstallDir, UNINSTALLER_NAME);
+            File.Copy(installerPath, uninstallerPath, true);
+            string installerConfig = installerPath + ".config";
+            string uninstallerConfig = uninstallerPath + ".config";
+            File.Copy(installerConfig, uninstallerConfig, true);
             CreateUninstallEntry();
             if (Oem.Instance.IsDXSetupToBeExecuted)
             {
@@ -365,8 +363,8 @@ namespace BrilaLix.renviNo.MicroInstaller
             string file = "netsh.exe";
             for (int port = 2881; port < 2891; port++)
             {
-                string url = string.Format("http add urlacl url=http://*:{0}/ User=\"{1}\"", port, sid);
-                Utils.RunCmd(file, url, null);
+                string args = string.Format("http add urlacl url=http://*:{0}/ User=\"{1}\"", port, sid);
+                Utils.RunCmd(file, args, null);
             }
         }
 
@@ -392,7 +390,7 @@ namespace BrilaLix.renviNo.MicroInstaller
 
         private int ExtractZipFiles()
         {
-            string SEPERATOR = Path.DirectorySeparatorChar.ToString();
+            string separator = Path.DirectorySeparatorChar.ToString();
             string loc = Assembly.GetExecutingAssembly().Location;
 
             if (!File.Exists(Path.Combine(sExePath, "DataDir.zip")))
@@ -401,29 +399,29 @@ namespace BrilaLix.renviNo.MicroInstaller
             }
 
             Logger.Info("exe path ----------  " + sExePath);
-            ZipStorer zipstorr = ZipStorer.Open(Path.Combine(sExePath, "DataDir.zip"), 
+            ZipStorer zip = ZipStorer.Open(Path.Combine(sExePath, "DataDir.zip"), 
                 FileAccess.Read);
             try
             {
-                List<ZipStorer.ZipFileEntry> zipdir = zipstorr.ReadCentralDir();
+                List<ZipStorer.ZipFileEntry> zipdir = zip.ReadCentralDir();
                 foreach (ZipStorer.ZipFileEntry ent in zipdir)
                 {
                     string fileNameInZip = ent.FilenameInZip;
                     string dirName = Path.GetDirectoryName(fileNameInZip);
-                    string relativePath = SEPERATOR;
-                    if (dirName.IndexOf(SEPERATOR) != -1)
+                    string relativePath = separator;
+                    if (dirName.IndexOf(separator) != -1)
                     {
-                        relativePath = dirName.Substring(dirName.IndexOf(SEPERATOR)) + SEPERATOR;
+                        relativePath = dirName.Substring(dirName.IndexOf(separator)) + separator;
                     }
                     string justName = Path.GetFileName(ent.FilenameInZip);
                     string destPath = sInstallDir + relativePath + justName;
 
-                    zipstorr.ExtractFile(ent, destPath);
+                    zip.ExtractFile(ent, destPath);
                 }
             }
             finally
             {
-                zipstorr.Close();
+                zip.Close();
             }
 
             return 0;
@@ -444,8 +442,6 @@ namespace BrilaLix.renviNo.MicroInstaller
             string[] filePathList = Directory.GetFiles(tempDirPath);
             foreach (string filePath in filePathList)
             {
-                string backupFilePath = filePath;
-
                 string prefix = "BST_";
                 string suffix = "_backup";
                 string fileName = Path.GetFileName(filePath);
@@ -458,12 +454,12 @@ namespace BrilaLix.renviNo.MicroInstaller
 
                     if (File.Exists(origFilePath))
                     {
-                        File.Delete(backupFilePath);
+                        File.Delete(filePath);
                     }
                     else
                     {
-                        Logger.Info("Moving {0} to {1}", backupFilePath, origFilePath);
-                        File.Move(backupFilePath, origFilePath);
+                        Logger.Info("Moving {0} to {1}", filePath, origFilePath);
+                        File.Move(filePath, origFilePath);
                     }
                 }
             }
@@ -504,15 +500,14 @@ namespace BrilaLix.renviNo.MicroInstaller
             string appIconSrcFilePath;
 
             int numAppsToAdd = 0;
-            int prealloc;
-            for (prealloc = 0; prealloc < installedApps.Length; prealloc++)
+            for (int i = 0; i < installedApps.Length; i++)
             {
-                string origInstalledAppsIconFilePath = installedApps[prealloc].iconUrl;
+                string origInstalledAppsIconFilePath = installedApps[i].iconUrl;
                 appIconSrcFilePath = Path.Combine(sDataDir, origInstalledAppsIconFilePath);
 
-                installedApps[prealloc].iconUrl =
+                installedApps[i].iconUrl =
                     Utils.GetFileURI(appIconSrcFilePath);
-                if (!duplicateCheckList.Contains(installedApps[prealloc].pkgName))
+                if (!duplicateCheckList.Contains(installedApps[i].pkgName))
                 {
                     numAppsToAdd++;
                 }
@@ -520,18 +515,18 @@ namespace BrilaLix.renviNo.MicroInstaller
 
             App[] allApps = new App[existingApps.Length + numAppsToAdd];
 
-            int list = 0;
-            for (; list < existingApps.Length; list++)
+            int count = 0;
+            for (; count < existingApps.Length; count++)
             {
-                allApps[list] = existingApps[list];
+                allApps[count] = existingApps[count];
             }
 
             for (int j = 0; j < installedApps.Length; j++)
             {
                 if (!duplicateCheckList.Contains(installedApps[j].pkgName))
                 {
-                    allApps[list] = installedApps[j];
-                    list++;
+                    allApps[count] = installedApps[j];
+                    count++;
                 }
             }
 
@@ -712,19 +707,19 @@ namespace BrilaLix.renviNo.MicroInstaller
             try
             {
                 string uninstKey = Strings.GameManagerName;
-                string uninstuilFile = Path.Combine(sInstallDir, UNINSTALLER_NAME);
-                string hdicon = Path.Combine(sInstallDir, "BrilaLix.ico");
-                string uninstPath = uninstuilFile + " uninstall";
+                string uninstallerFile = Path.Combine(sInstallDir, UNINSTALLER_NAME);
+                string icon = Path.Combine(sInstallDir, "BrilaLix.ico");
+                string uninstallString = uninstallerFile + " uninstall";
 
                 String keyPath = Strings.UninstallKey + "\\" + uninstKey;
                 RegistryKey key = Registry.LocalMachine.CreateSubKey(keyPath);
 
                 const string version = "2.2.18.6014";
                 key.SetValue("DisplayName", uninstKey);
-                key.SetValue("DisplayIcon", hdicon);
+                key.SetValue("DisplayIcon", icon);
                 key.SetValue("Publisher", Strings.CompanyName);
                 key.SetValue("DisplayVersion", version);
-                key.SetValue("UninstallString", uninstPath);
+                key.SetValue("UninstallString", uninstallString);
                 key.Flush();
                 key.Close();
             }
@@ -735,20 +730,20 @@ namespace BrilaLix.renviNo.MicroInstaller
         {
             string programDataDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             string bstProgramDataDir = Path.Combine(programDataDir, "BrilaLix" + '\\' + "Logs");
-            string piplatformLogPath = Path.Combine(bstProgramDataDir, "MicroInstaller.log");
+            string logPath = Path.Combine(bstProgramDataDir, "MicroInstaller.log");
             string localAppDataDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             string bstLocalAppDataDir = Path.Combine(localAppDataDir, "BrilaLix" + '\\' + "Logs");
-            string localPiplatformLogPath = Path.Combine(bstLocalAppDataDir, "MicroInstaller.log");
+            string localLogPath = Path.Combine(bstLocalAppDataDir, "MicroInstaller.log");
 
             string setupStatsLogFilePath = null;
 
-            if (File.Exists(piplatformLogPath))
+            if (File.Exists(logPath))
             {
-                setupStatsLogFilePath = piplatformLogPath;
+                setupStatsLogFilePath = logPath;
             }
-            else if (File.Exists(localPiplatformLogPath))
+            else if (File.Exists(localLogPath))
             {
-                setupStatsLogFilePath = localPiplatformLogPath;
+                setupStatsLogFilePath = localLogPath;
             }
 
             Dictionary<string, string> parameters = new Dictionary<string, string>();
