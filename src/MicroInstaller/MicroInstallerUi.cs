@@ -57,7 +57,7 @@ namespace BrilaLix.renviNo.MicroInstaller
         public static string sShortcutPath;
         private static string sInstallerPath;
 
-        public static string[] sIgnoreEvents = { "com.brilalix.help","com.facebook.katana", 
+        public static string[] sIgnoredPackages = { "com.brilalix.help","com.facebook.katana", 
             "com.twitter.android", "com.amazon.venezia", "getjar.android.client",
             "me.onemobile.android", "com.brilalix.chartappV3" };
 
@@ -285,8 +285,8 @@ namespace BrilaLix.renviNo.MicroInstaller
 
         private void Install()
         {
-            GrantAllAccessPermission(Strings.GMBasePath);
-            GrantAllAccessPermission(Strings.GMConfigPath);
+            GrantReadAccessPermission(Strings.GMBasePath);
+            GrantReadAccessPermission(Strings.GMConfigPath);
             RegistryKey instdirKey = Registry.LocalMachine.CreateSubKey(Strings.GMBasePath);
             instdirKey.SetValue("InstallDir", sInstallDir);
             instdirKey.Close();
@@ -324,7 +324,7 @@ namespace BrilaLix.renviNo.MicroInstaller
             Utils.SendInstallEvent("mi-install", "completed");
         }
 
-        protected void GrantAllAccessPermission(string key)
+        protected void GrantReadAccessPermission(string key)
         {
             try
             {
@@ -345,21 +345,21 @@ namespace BrilaLix.renviNo.MicroInstaller
             }
             catch (System.Security.SecurityException sex)
             {
-                Logger.Error(string.Format("An exception in GrantAllAccessPermission, security exception! {0}", key), sex);
+                Logger.Error(string.Format("An exception in GrantReadAccessPermission, security exception! {0}", key), sex);
             }
             catch (UnauthorizedAccessException uaex)
             {
-                Logger.Error(string.Format ("An exception in GrantAllAccessPermission, access denied! {0}", key), uaex);
+                Logger.Error(string.Format ("An exception in GrantReadAccessPermission, access denied! {0}", key), uaex);
             }
             catch (PlatformNotSupportedException pnex)
             {
-                Logger.Error(string.Format("An exception in GrantAllAccessPermission, not supported! {0}", key), pnex);
+                Logger.Error(string.Format("An exception in GrantReadAccessPermission, not supported! {0}", key), pnex);
             }
         }
 
         private void ReserveHTTPPort()
         {
-            string sid = (new SecurityIdentifier("S-1-1-0")).Translate(typeof(NTAccount)).ToString();
+            string sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null).Translate(typeof(NTAccount)).ToString();
             string file = "netsh.exe";
             for (int port = 2881; port < 2891; port++)
             {
@@ -635,7 +635,7 @@ namespace BrilaLix.renviNo.MicroInstaller
             {
                 if (!duplicateCheckList.Contains(appPlayerJsonList[i].package))
                 {
-                    int match = Array.IndexOf(sIgnoreEvents, appPlayerJsonList[i].package);
+                    int match = Array.IndexOf(sIgnoredPackages, appPlayerJsonList[i].package);
                     if (-1 == match) {
                         AddToGameManagerJson(appPlayerJsonList[i].name, appPlayerJsonList[i].package,
                                                   appPlayerJsonList[i].activity, appPlayerJsonList[i].img,
@@ -685,7 +685,7 @@ namespace BrilaLix.renviNo.MicroInstaller
             try
             {
                 Logger.Info("Setting directory permissions: " + dir);
-                string sid = (new SecurityIdentifier("S-1-1-0")).Translate(typeof(NTAccount)).ToString();
+                string sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null).Translate(typeof(NTAccount)).ToString();
                 DirectoryInfo di = new DirectoryInfo(dir);
                 DirectorySecurity dirAcl = di.GetAccessControl();
 
